@@ -1,0 +1,1303 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+internal partial class Module1
+{
+    /// <summary>
+    /// True unless __native_dllmain_reason holds 0 or 1 while __native_vcclrit_reason is
+    /// uint.MaxValue. uint.MaxValue in __native_dllmain_reason makes it true whatever the other
+    /// field holds.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsSafeForManagedCode()
+    {
+        return __native_dllmain_reason == uint.MaxValue || __native_vcclrit_reason != uint.MaxValue || (__native_dllmain_reason != 1u && __native_dllmain_reason != 0u);
+    }
+
+    internal unsafe static int DoNothing(void* cookie)
+    {
+        GC.KeepAlive(2147483647);
+        return 0;
+    }
+
+    /// <summary>
+    /// True when per-process or native support exists and the default domain has not yet run it.
+    /// The native branch also requires the native startup state to still be uninitialized, so it
+    /// stays false once native startup has begun.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool NeedsInitialization()
+    {
+        return (HasPerProcess() && !defaultDomainInitializedPerProcess) || (HasNative() && !defaultDomainInitializedNative && __native_startup_state == __enative_startup_state.__uninitialized);
+    }
+
+    internal static void ResetDefaultDomainInitialized()
+    {
+        defaultDomainInitialized = 0;
+    }
+
+    internal static void ResetDefaultDomainUninitialized()
+    {
+        defaultDomainUninitialized = 0;
+    }
+
+    internal static void ResetIsDefaultDomain()
+    {
+        isDefaultDomain = false;
+    }
+
+    internal static void ResetInitializedVtables()
+    {
+        initializedVtables = CrtImplementationDetails.Progress.State.Uninitialized;
+    }
+
+    internal static void ResetInitializedNative()
+    {
+        initializedNative = CrtImplementationDetails.Progress.State.Uninitialized;
+    }
+
+    internal static void ResetInitializedPerProcess()
+    {
+        initializedPerProcess = CrtImplementationDetails.Progress.State.Uninitialized;
+    }
+
+    internal static void ResetInitializedPerAppDomain()
+    {
+        initializedPerAppDomain = CrtImplementationDetails.Progress.State.Uninitialized;
+    }
+
+    /// <summary>
+    /// The slot text is set before each stage so that, if the stage throws, Initialize's handler
+    /// reports the message for the stage that failed.
+    /// </summary>
+    internal unsafe static void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* support)
+    {
+        SetSlotText((NativeSlot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        InitializeDefaultDomain();
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* support)
+    {
+        SetSlotText((NativeSlot*)support, "The C++ module failed to load during registration for the unload events.\n");
+        RegisterModuleUninitializer(new EventHandler(DomainUnload));
+    }
+
+    internal static void UninitializeAppDomain()
+    {
+        _app_exit_callback();
+    }
+
+    /// <summary>
+    /// Undoes the default domain's state so a later initialization can run again. _cexit runs only
+    /// when native startup began from the static constructor. The startup state is reset with it,
+    /// so NeedsInitialization can report true again.
+    /// </summary>
+    internal unsafe static int UninitializeDefaultDomainCallback(void* cookie)
+    {
+        _exit_callback();
+        defaultDomainInitializedPerProcess = false;
+        if (initializedNativeFromStaticConstructor)
+        {
+            _cexit();
+            __native_startup_state = __enative_startup_state.__uninitialized;
+            initializedNativeFromStaticConstructor = false;
+        }
+        defaultDomainInitializedNative = false;
+        return 0;
+    }
+
+    /// <summary>
+    /// Registered as the unload handler. The exchange on defaultDomainUninitialized makes the body
+    /// run at most once per domain. Nothing runs if this domain never finished initialization.
+    /// </summary>
+    [PrePrepareMethod]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static void DomainUnload(object source, EventArgs arguments)
+    {
+        if (defaultDomainInitialized != 0 && Interlocked.Exchange(ref defaultDomainUninitialized, 1) == 0)
+        {
+            // The count is decremented before the app-domain exit callbacks run. Only the domain
+            // that takes it to zero also tears down the default domain.
+            bool flag = Interlocked.Decrement(ref domainCount) == 0;
+            _app_exit_callback();
+            if (flag)
+            {
+                UninitializeDefaultDomain();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Called only after Initialize has incremented domainCount, so the decrement here balances it.
+    /// Any failure during teardown is rethrown nested with the original load error, so neither
+    /// error is lost.
+    /// </summary>
+    [DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal unsafe static void Cleanup(CrtImplementationDetails.LanguageSupport* support, Exception innerException)
+    {
+        try
+        {
+            bool isLastDomain = Interlocked.Decrement(ref domainCount) == 0;
+            UninitializeAppDomain();
+            if (isLastDomain)
+            {
+                UninitializeDefaultDomain();
+            }
+        }
+        catch (Exception e)
+        {
+            ThrowNestedModuleLoadException(innerException, e);
+        }
+        catch
+        {
+            ThrowNestedModuleLoadException(innerException, null);
+        }
+    }
+
+    /// <summary>
+    /// Initializes language support for this module. On any failure the domain count is rolled back
+    /// and a module load exception is thrown carrying the last slot text.
+    /// </summary>
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [DebuggerStepThrough]
+    internal unsafe static void Initialize(CrtImplementationDetails.LanguageSupport* support)
+    {
+        bool flag = false;
+        RuntimeHelpers.PrepareConstrainedRegions();
+        try
+        {
+            SetSlotText((NativeSlot*)support, "The C++ module failed to load.\n");
+            // The increment and the flag sit in the finally of an empty try inside a constrained
+            // region. That keeps them from being split by an asynchronous abort, so the flag is
+            // true exactly when the count was raised.
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+            }
+            finally
+            {
+                Interlocked.Increment(ref domainCount);
+                flag = true;
+            }
+            InitializeLanguageSupport(support);
+        }
+        catch (Exception e)
+        {
+            // Cleanup runs only when the increment happened. Without this check a failure before
+            // it would decrement a count that was never raised.
+            if (flag)
+            {
+                Cleanup(support, e);
+            }
+            ThrowModuleLoadException(GetSlotText((NativeSlot*)support), e);
+        }
+        catch
+        {
+            if (flag)
+            {
+                Cleanup(support, null);
+            }
+            ThrowModuleLoadException(GetSlotText((NativeSlot*)support), (Exception)null);
+        }
+    }
+
+    internal unsafe static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
+    {
+        ConstructSlot((NativeSlot*)support);
+        return support;
+    }
+
+    internal unsafe static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
+    {
+        DestroySlot((NativeSlot*)support);
+    }
+
+    /// <summary>
+    /// Allocates an empty GCHandle and stores its value in the first 4 bytes of the slot. Set, Get
+    /// and Destroy all read the handle back from those same 4 bytes.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal unsafe static NativeSlot* ConstructSlot(NativeSlot* slot)
+    {
+        IntPtr value = (IntPtr)GCHandle.Alloc(null);
+        *(int*)slot = (int)value.ToPointer();
+        return slot;
+    }
+
+    /// <summary>
+    /// Frees the handle and zeroes the slot. The slot must not be used again until ConstructSlot
+    /// runs on it.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal unsafe static void DestroySlot(NativeSlot* slot)
+    {
+        IntPtr handlePointer = new IntPtr(*(int*)slot);
+        GCHandle handle = (GCHandle)(nint)handlePointer;
+        handle.Free();
+        *(int*)slot = 0;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static NativeSlot* SetSlotText(NativeSlot* slot, string t)
+    {
+        IntPtr handlePointer = new IntPtr(*(int*)slot);
+        GCHandle handle = (GCHandle)(nint)handlePointer;
+        handle.Target = t;
+        return slot;
+    }
+
+    internal unsafe static string GetSlotText(NativeSlot* slot)
+    {
+        IntPtr handlePointer = new IntPtr(*(int*)slot);
+        GCHandle handle = (GCHandle)(nint)handlePointer;
+        return (string)handle.Target;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static ValueType GetLockHandle()
+    {
+        if (lockHandle != null)
+        {
+            IntPtr a = new IntPtr(lockHandle);
+            return (ValueType)(GCHandle)(nint)a;
+        }
+        return null;
+    }
+
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsLockInitialized()
+    {
+        return GetLockObject() != null;
+    }
+
+    /// <summary>
+    /// The lock object is created on the first reference and the count is reset before the
+    /// increment, so the first caller leaves it at 1.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal unsafe static void AddLockReference()
+    {
+        if (!IsLockInitialized())
+        {
+            object obj = new object();
+            lockHandle = null;
+            SetLockObject(obj);
+            lockReferenceCount = 0;
+        }
+        lockReferenceCount++;
+    }
+
+    /// <summary>
+    /// Returns false and takes no lock if the lock object does not exist. A caller should exit only
+    /// after a true result here.
+    /// </summary>
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool EnterGlobalLock()
+    {
+        bool result = false;
+        if (IsLockInitialized())
+        {
+            Monitor.Enter(GetLockObject());
+            result = true;
+        }
+        return result;
+    }
+
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool ExitGlobalLock()
+    {
+        bool result = false;
+        if (IsLockInitialized())
+        {
+            Monitor.Exit(GetLockObject());
+            result = true;
+        }
+        return result;
+    }
+
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool AllocateGlobalLock()
+    {
+        AddLockReference();
+        return IsLockInitialized();
+    }
+
+    /// <summary>
+    /// Each AllocateGlobalLock needs exactly one matching call here. The lock is destroyed when the
+    /// count reaches zero.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal static void DeallocateGlobalLock()
+    {
+        lockReferenceCount--;
+        if (lockReferenceCount == 0)
+        {
+            DestroyLock();
+        }
+    }
+
+    /// <summary>
+    /// Returns 1 only if the lock was allocated. The 128-byte block holds 32 entries of 4 bytes
+    /// each, hence the list size of 32. Begin equal to end marks an empty list, and both pointers
+    /// are kept encoded.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal unsafe static int _initatexit_m()
+    {
+        bool flag = true;
+        int result = 0;
+        if (AllocateGlobalLock() == flag)
+        {
+            IntPtr memory = Marshal.AllocHGlobal(128);
+            onExitBegin = (delegate*<void>*)_encode_pointer(memory.ToPointer());
+            onExitEnd = onExitBegin;
+            exitListSize = 32u;
+            result = 1;
+        }
+        return result;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static int _initatexit_app_domain()
+    {
+        if (AllocateGlobalLock() == true)
+        {
+            IntPtr memory = Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(memory.ToPointer());
+            __onexitend_app_domain = __onexitbegin_app_domain;
+            __exit_list_size_app_domain = 32u;
+        }
+        return 1;
+    }
+
+    [DebuggerStepThrough]
+    internal static ModuleHandle GetThisModuleHandle()
+    {
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
+    }
+
+    /// <summary>
+    /// The argument holds a metadata token, not a callable address. It is resolved against this
+    /// module and replaced by the method's real entry point.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal unsafe static delegate*<void*> ResolveMethod(delegate*<void*> methodToken)
+    {
+        ModuleHandle moduleHandle = GetThisModuleHandle();
+        RuntimeMethodHandle runtimeMethodHandle = moduleHandle.ResolveMethodHandle((int)(void*)methodToken);
+        IntPtr functionPointer = runtimeMethodHandle.GetFunctionPointer();
+        return (delegate*<void*>)functionPointer.ToPointer();
+    }
+
+    /// <summary>
+    /// Destroying the window is what leads to the destroy handler, which ends the message loop.
+    /// </summary>
+    internal unsafe static int ControllerClose(Win.Controller* controller)
+    {
+        DestroyWindow((HWND__*)*(int*)((nint)controller + 4));
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerCommand(Win.Controller* controller, int id, int cmd, int msg)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerContextMenu(Win.Controller* controller, HWND__* handle, int x, int y)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerCreate(Win.Controller* controller)
+    {
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// Posting the quit message makes the thread's message loop exit.
+    /// </summary>
+    internal unsafe static int ControllerDestroy(Win.Controller* controller)
+    {
+        PostQuitMessage(0);
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerEnable(Win.Controller* controller, [MarshalAs(UnmanagedType.U1)]bool flag)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerEraseBackground(Win.Controller* controller, HDC__* hdc)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerHorizontalScroll(Win.Controller* controller, uint wParam, int lParam)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerKeyDown(Win.Controller* controller, int key, int lParam)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerKeyUp(Win.Controller* controller, int key, int lParam)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerLeftButtonDown(Win.Controller* controller, uint state, int x, int y)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerLeftButtonUp(Win.Controller* controller, uint state, int x, int y)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerMiddleButtonDown(Win.Controller* controller, uint state, int x, int y)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerMiddleButtonUp(Win.Controller* controller, uint state, int x, int y)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerMouseMove(Win.Controller* controller, uint state, int x, int y)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerNotify(Win.Controller* controller, int id, int lParam)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerPaint(Win.Controller* controller)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerRightButtonDown(Win.Controller* controller, uint wParam, int x, int y)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerRightButtonUp(Win.Controller* controller, uint wParam, int x, int y)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerSize(Win.Controller* controller, int w, int h, uint wParam)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerTimer(Win.Controller* controller, uint id, int lParam)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerVerticalScroll(Win.Controller* controller, uint wParam, int lParam)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerResize(Win.Controller* controller, int x, int y)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int ControllerMouseLeave(Win.Controller* controller)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int SendMessage(HWND__* hWnd, uint Msg, uint wParam, int lParam)
+    {
+        int num = SendMessageW(hWnd, Msg, wParam, lParam);
+        return num;
+    }
+
+    internal unsafe static HWND__* ControllerGetHandle(Win.Controller* controller)
+    {
+        HWND__* result = (HWND__*)*(int*)((nint)controller + 4);
+        return result;
+    }
+
+    internal unsafe static int FormControllerClose(Win.ControllerFormGL* controller)
+    {
+        DestroyWindow((HWND__*)*(int*)((nint)controller + 4));
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int FormControllerCreate(Win.ControllerFormGL* controller)
+    {
+        ViewFormInitialize((Win.ViewFormGL*)*(int*)((nint)controller + 12), (HWND__*)*(int*)((nint)controller + 4));
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// The model is at offset 8 of the controller and the view at offset 12. Only notification code
+    /// 0, a button click, triggers an action; every other notification is ignored.
+    /// </summary>
+    internal unsafe static int FormControllerCommand(Win.ControllerFormGL* controller, int id, int cmd, int msg)
+    {
+        switch (id)
+        {
+            case 1024:
+                if (cmd == 0)
+                {
+                    ModelOnReset((ModelGL*)*(int*)((nint)controller + 8));
+                }
+                break;
+            case 1003:
+                if (cmd == 0)
+                {
+                    ModelOnApply((ModelGL*)*(int*)((nint)controller + 8));
+                }
+                break;
+            case 1028:
+                if (cmd == 0)
+                {
+                    ModelOnToggle((ModelGL*)*(int*)((nint)controller + 8));
+                }
+                break;
+        }
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// lParam is null when the scroll comes from the window's own scroll bar, so only trackbar
+    /// scrolls are handled. The low word of wParam is the request and the high word the position.
+    /// For example, 0x00400005 is request 5 at position 64.
+    /// </summary>
+    internal unsafe static int FormControllerHorizontalScroll(Win.ControllerFormGL* controller, uint wParam, int lParam)
+    {
+        HWND__* trackbar = (HWND__*)(nint)lParam;
+        int position = (ushort)((wParam >> 16) & 65535u);
+        if (trackbar != null)
+        {
+            int dlgCtrlID = GetDlgCtrlID(trackbar);
+            int request = (ushort)(wParam & 65535u);
+            // Only requests 5 and 8 update the model, so the colour changes while dragging and
+            // when the drag ends. The other scroll requests are ignored.
+            if (request == 5 || request == 8)
+            {
+                // For request 8 the high word of wParam does not carry a usable position, so the
+                // current position is queried from the trackbar instead.
+                if (request == 8)
+                {
+                    position = SendMessage(trackbar, 1024u, 0u, 0);
+                }
+                ViewFormUpdateTrackbar((Win.ViewFormGL*)*(int*)((nint)controller + 12), trackbar, position);
+                // The colour sliders map the position onto 0..1 by dividing by 255, so 128 gives
+                // about 0.502. Transparency is inverted: 1 minus position/100, so 25 gives 0.75.
+                // The level slider passes the raw position through.
+                if (dlgCtrlID == 1007)
+                    ModelSetRed((ModelGL*)*(int*)((nint)controller + 8), (float)((float)position / 255.0));
+                else if (dlgCtrlID == 1008)
+                    ModelSetGreen((ModelGL*)*(int*)((nint)controller + 8), (float)((float)position / 255.0));
+                else if (dlgCtrlID == 1009)
+                    ModelSetBlue((ModelGL*)*(int*)((nint)controller + 8), (float)((float)position / 255.0));
+                else if (dlgCtrlID == 1012)
+                    ModelSetTransparency((ModelGL*)*(int*)((nint)controller + 8), (float)(1.0 - (float)position / 100.0));
+                else if (dlgCtrlID == 1026)
+                    ModelSetLevel((ModelGL*)*(int*)((nint)controller + 8), position);
+            }
+        }
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static void FormControllerShowText(Win.ControllerFormGL* controller, string s)
+    {
+        ViewFormShowText((Win.ViewFormGL*)*(int*)((nint)controller + 12), s);
+    }
+
+    internal unsafe static void FormControllerUpdate(Win.ControllerFormGL* controller)
+    {
+        ViewFormUpdate((Win.ViewFormGL*)*(int*)((nint)controller + 12));
+    }
+
+    /// <summary>
+    /// Docks the panel 15 pixels left of x at a fixed width of 450 and the full height y. For
+    /// example, x = 800 puts its left edge at 785. Flag 4 keeps the z-order unchanged.
+    /// </summary>
+    internal unsafe static int FormControllerResize(Win.ControllerFormGL* controller, int x, int y)
+    {
+        SetWindowPos(ControllerGetHandle((Win.Controller*)controller), null, x - 15, 0, 450, y, 4u);
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static void ModelSetLeftButtonDown(ModelGL* model, [MarshalAs(UnmanagedType.U1)]bool flag)
+    {
+        *(bool*)((nint)model + 120) = flag;
+    }
+
+    internal unsafe static void ModelSetRightButtonDown(ModelGL* model, [MarshalAs(UnmanagedType.U1)]bool flag)
+    {
+        *(bool*)((nint)model + 121) = flag;
+    }
+
+    internal unsafe static void ModelSetDragStart(ModelGL* model, int x, int y)
+    {
+        *(int*)((nint)model + 132) = x;
+        *(int*)((nint)model + 136) = y;
+    }
+
+    internal unsafe static HDC__* ViewGetDeviceContext(Win.ViewGL* view)
+    {
+        return (HDC__*)*(int*)view;
+    }
+
+    internal unsafe static HGLRC__* ViewGetRenderingContext(Win.ViewGL* view)
+    {
+        return (HGLRC__*)*(int*)((nint)view + 4);
+    }
+
+    /// <summary>
+    /// The temporary HGlobal buffer is freed right after the assign, so the assign must take its
+    /// own copy. Characters that have no form in the ANSI code page do not come through unchanged.
+    /// </summary>
+    internal unsafe static void MarshalString(string s, std.AnsiString* os)
+    {
+        IntPtr native = Marshal.StringToHGlobalAnsi(s);
+        sbyte* arg = (sbyte*)(void*)native;
+        AnsiStringAssign(os, arg);
+        IntPtr memory = new IntPtr((void*)arg);
+        Marshal.FreeHGlobal(memory);
+    }
+
+    internal unsafe static void MarshalString(string s, std.WideString* os)
+    {
+        IntPtr native = Marshal.StringToHGlobalUni(s);
+        char* arg = (char*)(void*)native;
+        WideStringAssign(os, arg);
+        IntPtr memory = new IntPtr((void*)arg);
+        Marshal.FreeHGlobal(memory);
+    }
+
+    internal unsafe static int GLControllerPaint(Win.ControllerGL* controller)
+    {
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int GLControllerCommand(Win.ControllerGL* controller, int id, int cmd, int msg)
+    {
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// Thread entry point. arg must point to the ControllerGL whose thread is being started.
+    /// </summary>
+    internal unsafe static void GLControllerThreadFunction(void* arg)
+    {
+        GLControllerRunThread((Win.ControllerGL*)(void*)arg);
+    }
+
+    /// <summary>
+    /// The position is stored before selection begins, so the selection starts at the click point.
+    /// The state test is equality, not a bit test. A click with another key or button also held
+    /// (for example state 5) records the position but starts no selection.
+    /// </summary>
+    internal unsafe static int GLControllerLeftButtonDown(Win.ControllerGL* controller, uint state, int x, int y)
+    {
+        ModelSetMousePosition((ModelGL*)*(int*)((nint)controller + 8), x, y);
+        if (state == 1u)
+        {
+            ModelSetLeftButtonDown((ModelGL*)*(int*)((nint)controller + 8), true);
+            ModelBeginSelection((ModelGL*)*(int*)((nint)controller + 8));
+        }
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// The selection ends before the position is updated, so any position it reads is the one from
+    /// the last mouse move, not the release point.
+    /// </summary>
+    internal unsafe static int GLControllerLeftButtonUp(Win.ControllerGL* controller, uint state, int x, int y)
+    {
+        ModelEndSelection((ModelGL*)*(int*)((nint)controller + 8));
+        ModelSetLeftButtonDown((ModelGL*)*(int*)((nint)controller + 8), false);
+        ModelSetMousePosition((ModelGL*)*(int*)((nint)controller + 8), x, y);
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// The drag starts only when the right button alone is down (state 2). The position is updated
+    /// in every case.
+    /// </summary>
+    internal unsafe static int GLControllerRightButtonDown(Win.ControllerGL* controller, uint state, int x, int y)
+    {
+        if (state == 2u)
+        {
+            ModelSetRightButtonDown((ModelGL*)*(int*)((nint)controller + 8), true);
+            ModelSetDragStart((ModelGL*)*(int*)((nint)controller + 8), x, y);
+        }
+        ModelSetMousePosition((ModelGL*)*(int*)((nint)controller + 8), x, y);
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int GLControllerRightButtonUp(Win.ControllerGL* controller, uint state, int x, int y)
+    {
+        ModelSetMousePosition((ModelGL*)*(int*)((nint)controller + 8), x, y);
+        ModelSetRightButtonDown((ModelGL*)*(int*)((nint)controller + 8), false);
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// State 1 moves the selection point, and state 2 moves it and drags. Any other combination,
+    /// such as both buttons (3), only tracks the mouse.
+    /// </summary>
+    internal unsafe static int GLControllerMouseMove(Win.ControllerGL* controller, uint state, int x, int y)
+    {
+        if (state == 1u)
+        {
+            ModelSetMousePosition((ModelGL*)*(int*)((nint)controller + 8), x, y);
+        }
+        if (state == 2u)
+        {
+            ModelSetMousePosition((ModelGL*)*(int*)((nint)controller + 8), x, y);
+            ModelDrag((ModelGL*)*(int*)((nint)controller + 8));
+        }
+        ModelTrackMouse((ModelGL*)*(int*)((nint)controller + 8));
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int GLControllerSize(Win.ControllerGL* controller, int w, int h, uint wParam)
+    {
+        ModelResizeWindow((ModelGL*)*(int*)((nint)controller + 8), w, h);
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// Moves the GL window to the origin at the new size (flag 4 keeps the z-order) and then tells
+    /// the model, so the two sizes stay in step.
+    /// </summary>
+    internal unsafe static int GLControllerResize(Win.ControllerGL* controller, int x, int y)
+    {
+        SetWindowPos(ControllerGetHandle((Win.Controller*)controller), null, 0, 0, x, y, 4u);
+        ModelResizeWindow((ModelGL*)*(int*)((nint)controller + 8), x, y);
+        int result = 0;
+        return result;
+    }
+
+    internal unsafe static int MainControllerCreate(Win.ControllerMain* controller)
+    {
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// Sends message 5 with both parameters zero to child 1010. It then invalidates the child
+    /// without erasing its background.
+    /// </summary>
+    internal unsafe static int MainControllerSize(Win.ControllerMain* controller, int w, int h, uint wParam)
+    {
+        HWND__* dlgItem = GetDlgItem((HWND__*)*(int*)((nint)controller + 4), 1010);
+        SendMessage(dlgItem, 5u, 0u, 0);
+        InvalidateRect(dlgItem, null, 0);
+        int result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// Enumeration callback. It forwards message 16 to each child only when lParam is 16. Returning
+    /// true keeps the enumeration going over every child.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool enumerateChildren(HWND__* handle, int lParam)
+    {
+        if (lParam == 16)
+        {
+            SendMessage(handle, 16u, 0u, 0);
+        }
+        bool result = true;
+        return result;
+    }
+
+    /// <summary>
+    /// The handle at offset 0 stays zero until the dialog is created. Width and height, at offsets
+    /// 20 and 24, are left unset here.
+    /// </summary>
+    internal unsafe static Win.DialogWindow* ConstructDialogWindow(Win.DialogWindow* window, HINSTANCE__* hInst, ushort id, HWND__* hParent, Win.Controller* ctrl)
+    {
+        *(int*)window = 0;
+        *(int*)((nint)window + 4) = (int)hParent;
+        *(short*)((nint)window + 8) = (short)id;
+        *(int*)((nint)window + 12) = 0;
+        *(int*)((nint)window + 16) = 0;
+        *(int*)((nint)window + 28) = (int)hInst;
+        *(int*)((nint)window + 32) = (int)ctrl;
+        return window;
+    }
+
+    internal unsafe static void DestroyDialogWindow(Win.DialogWindow* window)
+    {
+    }
+
+    /// <summary>
+    /// UpdateWindow right after showing forces an immediate paint instead of waiting for the next
+    /// queued one.
+    /// </summary>
+    internal unsafe static void DialogWindowShow(Win.DialogWindow* window, int cmdShow)
+    {
+        ShowWindow((HWND__*)*(int*)window, cmdShow);
+        UpdateWindow((HWND__*)*(int*)window);
+    }
+
+    internal unsafe static void LogWrite(std.WideString* str)
+    {
+        LoggerPut(GetLogger(), str);
+    }
+
+    internal unsafe static void LogSetMode(int mode)
+    {
+        LoggerSetMode(GetLogger(), mode);
+    }
+
+    /// <summary>
+    /// Destroying the log dialog (message 2) posts a quit message, which ends the message loop of
+    /// the thread that owns it. Returning 0 for messages not handled here leaves them to the
+    /// default dialog handling.
+    /// </summary>
+    internal unsafe static int logDialogProc(HWND__* hwnd, uint message, uint wParam, int lParam)
+    {
+        switch (message)
+        {
+            case 2u:
+                PostQuitMessage(0);
+                return 1;
+            case 16u:
+                DestroyWindow(hwnd);
+                return 1;
+            case 273u:
+                // Control 2002 sends message 388 to control 2001 and control 2003 shows the dialog
+                // with command 6. Both act only on notification code 0.
+                switch ((ushort)(wParam & 65535u))
+                {
+                    case 2002:
+                        if ((ushort)((wParam >> 16) & 65535u) == 0)
+                        {
+                            SendMessage(GetDlgItem(hwnd, 2001), 388u, 0u, 0);
+                        }
+                        break;
+                    case 2003:
+                        if ((ushort)((wParam >> 16) & 65535u) == 0)
+                        {
+                            ShowWindow(hwnd, 6);
+                        }
+                        break;
+                }
+                return 1;
+            // Messages 275 and 272 are reported as handled without doing anything.
+            case 275u:
+            case 272u:
+                return 1;
+        }
+        return 0;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool WideSentryIsGood(std.WideOutputStream.sentry* sentry)
+    {
+        bool result = *(bool*)((nint)sentry + 4) != false;
+        return result;
+    }
+
+    internal unsafe static std.WideFill* ConstructWideFill(std.WideFill* fill, [MarshalAs(UnmanagedType.U2)]char _Ch)
+    {
+        WideFillAssign(fill, _Ch);
+        std.WideFill* result = fill;
+        return result;
+    }
+
+    internal unsafe static std.WideFill* WideFillAssign(std.WideFill* fill, [MarshalAs(UnmanagedType.U2)]char _Ch)
+    {
+        *(char*)fill = _Ch;
+        return fill;
+    }
+
+    internal unsafe static int GetMessage(tagMSG* lpMsg, HWND__* hWnd, uint wMsgFilterMin, uint wMsgFilterMax)
+    {
+        int num = GetMessageW(lpMsg, hWnd, wMsgFilterMin, wMsgFilterMax);
+        return num;
+    }
+
+    internal unsafe static int DispatchMessage(tagMSG* lpMsg)
+    {
+        int num = DispatchMessageW(lpMsg);
+        return num;
+    }
+
+    internal unsafe static HWND__* WindowGetHandle(Win.Window* window)
+    {
+        HWND__* result = (HWND__*)*(int*)window;
+        return result;
+    }
+
+    internal unsafe static void WindowSetClassStyle(Win.Window* window, uint style)
+    {
+        *(int*)((nint)window + 8) = (int)style;
+    }
+
+    internal unsafe static void WindowSetMenuName(Win.Window* window, char* name)
+    {
+        *(int*)((nint)window + 40) = (int)name;
+    }
+
+    internal unsafe static void WindowSetWindowStyle(Win.Window* window, uint style)
+    {
+        *(int*)((nint)window + 52) = (int)style;
+    }
+
+    internal unsafe static void WindowSetWindowStyleEx(Win.Window* window, uint style)
+    {
+        *(int*)((nint)window + 56) = (int)style;
+    }
+
+    internal unsafe static void WindowSetWidth(Win.Window* window, int w)
+    {
+        *(int*)((nint)window + 1092) = w;
+    }
+
+    internal unsafe static void WindowSetHeight(Win.Window* window, int h)
+    {
+        *(int*)((nint)window + 1096) = h;
+    }
+
+    internal unsafe static int WindowGetWidth(Win.Window* window)
+    {
+        int result = *(int*)((nint)window + 1092);
+        return result;
+    }
+
+    internal unsafe static HWND__* DialogWindowGetHandle(Win.DialogWindow* window)
+    {
+        HWND__* result = (HWND__*)*(int*)window;
+        return result;
+    }
+
+    internal unsafe static void DialogWindowSetWidth(Win.DialogWindow* window, int w)
+    {
+        *(int*)((nint)window + 20) = w;
+    }
+
+    internal unsafe static void DialogWindowSetHeight(Win.DialogWindow* window, int h)
+    {
+        *(int*)((nint)window + 24) = h;
+    }
+
+    internal unsafe static int DialogWindowGetWidth(Win.DialogWindow* window)
+    {
+        int result = *(int*)((nint)window + 20);
+        return result;
+    }
+
+    internal static float fabsf(float _X)
+    {
+        float num = (float)fabs(_X);
+        return num;
+    }
+
+    internal static double pow(double _X, int _Y)
+    {
+        double num = IntegerPower(_X, _Y);
+        return num;
+    }
+
+    internal static float abs(float _X)
+    {
+        float num = fabsf(_X);
+        return num;
+    }
+
+    internal unsafe static void DestroyJanitor(Janitor* janitor)
+    {
+    }
+
+    [SpecialName]
+    internal unsafe static MatrixType* MatrixTypeAssign(MatrixType* matrixType, MatrixType* mt)
+    {
+        *(int*)matrixType = (int)(*(int*)mt);
+        *(byte*)((nint)matrixType + 4) = *(byte*)((nint)mt + 4);
+        return matrixType;
+    }
+
+    internal unsafe static ArrayLengthSpecifier* ConstructArrayLengthSpecifier(ArrayLengthSpecifier* specifier, int l)
+    {
+        *(int*)specifier = l;
+        return specifier;
+    }
+
+    internal unsafe static void DestroyBaseMatrix(BaseMatrix* matrix)
+    {
+    }
+
+    internal unsafe static short GeneralMatrixSimpleAddOK(GeneralMatrix* matrix, GeneralMatrix* b)
+    {
+        short result = 0;
+        return result;
+    }
+
+    /// <summary>
+    /// An empty 0x0 matrix with -1 in the field at offset 4. The row count is read back from offset
+    /// 8, as GeneralMatrixRowCount shows.
+    /// </summary>
+    internal unsafe static void ConstructGeneralMatrix(GeneralMatrix* matrix)
+    {
+        *(int*)((nint)matrix + 20) = 0;
+        *(int*)((nint)matrix + 16) = 0;
+        *(int*)((nint)matrix + 8) = 0;
+        *(int*)((nint)matrix + 12) = 0;
+        *(int*)((nint)matrix + 4) = -1;
+    }
+
+    internal unsafe static int GeneralMatrixRowCount(GeneralMatrix* matrix)
+    {
+        int result = *(int*)((nint)matrix + 8);
+        return result;
+    }
+
+    internal unsafe static void GeneralMatrixSolve(GeneralMatrix* matrix, MatrixColX* colX, MatrixColX* colXy)
+    {
+    }
+
+    internal unsafe static void GeneralMatrixRestoreRow(GeneralMatrix* matrix, MatrixRowCol* a)
+    {
+    }
+
+    internal unsafe static void GeneralMatrixRestoreCol(GeneralMatrix* matrix, MatrixRowCol* a)
+    {
+    }
+
+    internal unsafe static void GeneralMatrixRestoreCol(GeneralMatrix* matrix, MatrixColX* A)
+    {
+    }
+
+    internal unsafe static void GeneralMatrixSetParameters(GeneralMatrix* matrix, GeneralMatrix* A)
+    {
+    }
+
+    /// <summary>
+    /// The row pointers are dropped before the resize and rebuilt after it, so they never refer to
+    /// storage that the resize has replaced. NricMatrixResetSize follows the same order.
+    /// </summary>
+    internal unsafe static void NricMatrixResize(nricMatrix* matrix, int m, int n)
+    {
+        NricMatrixDeleteRowPointer(matrix);
+        MatrixResize((Matrix*)matrix, m, n);
+        NricMatrixMakeRowPointer(matrix);
+    }
+
+    /// <summary>
+    /// Same order as NricMatrixResize, but it resizes through MatrixResizeKeep.
+    /// </summary>
+    internal unsafe static void NricMatrixResizeKeep(nricMatrix* matrix, int m, int n)
+    {
+        NricMatrixDeleteRowPointer(matrix);
+        MatrixResizeKeep((Matrix*)matrix, m, n);
+        NricMatrixMakeRowPointer(matrix);
+    }
+
+    internal unsafe static void NricMatrixResetSize(nricMatrix* matrix, int m, int n)
+    {
+        NricMatrixDeleteRowPointer(matrix);
+        MatrixResize((Matrix*)matrix, m, n);
+        NricMatrixMakeRowPointer(matrix);
+    }
+
+    internal unsafe static void SymmetricMatrixRestoreCol(SymmetricMatrix* matrix, MatrixRowCol* a)
+    {
+    }
+
+    /// <summary>
+    /// Reinterprets the pointer without copying, so the result aliases the input matrix. The other
+    /// Image functions do the same.
+    /// </summary>
+    internal unsafe static GeneralMatrix* UpperTriangularMatrixImage(UpperTriangularMatrix* matrix)
+    {
+        return (GeneralMatrix*)matrix;
+    }
+
+    internal unsafe static GeneralMatrix* LowerTriangularMatrixImage(LowerTriangularMatrix* matrix)
+    {
+        return (GeneralMatrix*)matrix;
+    }
+
+    internal unsafe static GeneralMatrix* DiagonalMatrixImage(DiagonalMatrix* matrix)
+    {
+        return (GeneralMatrix*)matrix;
+    }
+
+    internal unsafe static void RowVectorRestoreCol(RowVector* vector, MatrixRowCol* a)
+    {
+    }
+
+    /// <summary>
+    /// A row vector starts with 1 row (offset 8) and 0 columns (offset 12). ConstructColumnVector
+    /// sets these the other way round.
+    /// </summary>
+    internal unsafe static void ConstructRowVector(RowVector* vector)
+    {
+        *(int*)((nint)vector + 20) = 0;
+        *(int*)((nint)vector + 16) = 0;
+        *(int*)((nint)vector + 8) = 1;
+        *(int*)((nint)vector + 12) = 0;
+        *(int*)((nint)vector + 4) = -1;
+    }
+
+    internal unsafe static void ConstructColumnVector(ColumnVector* vector)
+    {
+        *(int*)((nint)vector + 20) = 0;
+        *(int*)((nint)vector + 16) = 0;
+        *(int*)((nint)vector + 8) = 0;
+        *(int*)((nint)vector + 12) = 1;
+        *(int*)((nint)vector + 4) = -1;
+    }
+
+    /// <summary>
+    /// Each band reduction clears the corners before it calls the general reduction on the same
+    /// storage. Calling the general reduction directly skips that step.
+    /// </summary>
+    internal unsafe static double BandMatrixSumSquare(BandMatrix* matrix)
+    {
+        BandMatrixCornerClear(matrix);
+        double result = GeneralMatrixSumSquare((GeneralMatrix*)matrix);
+        return result;
+    }
+
+    internal unsafe static double BandMatrixSumAbsoluteValue(BandMatrix* matrix)
+    {
+        BandMatrixCornerClear(matrix);
+        double result = GeneralMatrixSumAbsoluteValue((GeneralMatrix*)matrix);
+        return result;
+    }
+
+    internal unsafe static double BandMatrixSum(BandMatrix* matrix)
+    {
+        BandMatrixCornerClear(matrix);
+        double result = GeneralMatrixSum((GeneralMatrix*)matrix);
+        return result;
+    }
+
+    internal unsafe static double BandMatrixMaximumAbsoluteValue(BandMatrix* matrix)
+    {
+        BandMatrixCornerClear(matrix);
+        double result = GeneralMatrixMaximumAbsoluteValue((GeneralMatrix*)matrix);
+        return result;
+    }
+
+    internal unsafe static GeneralMatrix* UpperBandMatrixImage(UpperBandMatrix* matrix)
+    {
+        return (GeneralMatrix*)matrix;
+    }
+
+    internal unsafe static void UpperBandMatrixAssign(UpperBandMatrix* matrix, GeneralMatrix* A)
+    {
+        BandMatrixAssign((BandMatrix*)matrix, A);
+    }
+
+    /// <summary>
+    /// Equate does the same as Assign for both upper and lower band matrices.
+    /// </summary>
+    internal unsafe static void UpperBandMatrixEquate(UpperBandMatrix* matrix, GeneralMatrix* A)
+    {
+        BandMatrixAssign((BandMatrix*)matrix, A);
+    }
+
+    internal unsafe static GeneralMatrix* LowerBandMatrixImage(LowerBandMatrix* matrix)
+    {
+        return (GeneralMatrix*)matrix;
+    }
+
+    internal unsafe static void LowerBandMatrixAssign(LowerBandMatrix* matrix, GeneralMatrix* A)
+    {
+        BandMatrixAssign((BandMatrix*)matrix, A);
+    }
+
+    internal unsafe static void LowerBandMatrixEquate(LowerBandMatrix* matrix, GeneralMatrix* A)
+    {
+        BandMatrixAssign((BandMatrix*)matrix, A);
+    }
+
+    internal unsafe static double SymmetricBandMatrixMaximumAbsoluteValue(SymmetricBandMatrix* matrix)
+    {
+        SymmetricBandMatrixCornerClear(matrix);
+        double result = GeneralMatrixMaximumAbsoluteValue((GeneralMatrix*)matrix);
+        return result;
+    }
+
+    internal unsafe static void SymmetricBandMatrixRestoreCol(SymmetricBandMatrix* matrix, MatrixRowCol* c)
+    {
+    }
+
+    internal unsafe static GeneralMatrix* IdentityMatrixImage(IdentityMatrix* matrix)
+    {
+        return (GeneralMatrix*)matrix;
+    }
+
+    internal unsafe static void BaseMatrixCleanUp(BaseMatrix* matrix)
+    {
+        JanitorCleanUp((Janitor*)matrix);
+    }
+
+    /// <summary>
+    /// A is the input. D and V receive the results from eigenvalues.
+    /// </summary>
+    internal unsafe static void EigenValues(SymmetricMatrix* A, DiagonalMatrix* D, Matrix* V)
+    {
+        eigenvalues(A, D, V);
+    }
+}
