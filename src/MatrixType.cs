@@ -9,6 +9,6 @@ internal struct MatrixType
     public unsafe static void Assign(MatrixType* target, MatrixType* source)
     {
         // Copies source into target in place; both must point at valid instances.
-        Module1.biw(target, source);
+        Module1.MatrixTypeAssign(target, source);
     }
 }

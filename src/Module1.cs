@@ -1063,7 +1063,31 @@ internal partial class Module1
         return num;
     }
 
+    /// <summary>
+    /// By repeated squaring; a negative n gives 1 / x^-n.
+    /// </summary>
+    internal static double IntegerPower(double x, int n)
+    {
+        double result = 1.0;
+        for (long k = Math.Abs((long)n); k > 0; k >>= 1, x *= x)
+        {
+            if ((k & 1) != 0)
+                result *= x;
+        }
+        return n < 0 ? 1.0 / result : result;
+    }
+
+    internal static double fabs(double _X)
+    {
+        double result = Math.Abs(_X);
+        return result;
+    }
+
     internal unsafe static void DestroyJanitor(Janitor* janitor)
+    {
+    }
+
+    internal unsafe static void JanitorCleanUp(Janitor* janitor)
     {
     }
 
@@ -1130,6 +1154,68 @@ internal partial class Module1
     {
     }
 
+    internal unsafe static double GeneralMatrixSum(GeneralMatrix* matrix)
+    {
+        double result = 0.0;
+        double* store = (double*)*(int*)((nint)matrix + 20);
+        for (int i = *(int*)((nint)matrix + 16) - 1; i >= 0; i--)
+            result += store[i];
+        return result;
+    }
+
+    internal unsafe static double GeneralMatrixSumSquare(GeneralMatrix* matrix)
+    {
+        double result = 0.0;
+        double* store = (double*)*(int*)((nint)matrix + 20);
+        for (int i = *(int*)((nint)matrix + 16) - 1; i >= 0; i--)
+            result += store[i] * store[i];
+        return result;
+    }
+
+    internal unsafe static double GeneralMatrixSumAbsoluteValue(GeneralMatrix* matrix)
+    {
+        double result = 0.0;
+        double* store = (double*)*(int*)((nint)matrix + 20);
+        for (int i = *(int*)((nint)matrix + 16) - 1; i >= 0; i--)
+            result += Math.Abs(store[i]);
+        return result;
+    }
+
+    internal unsafe static double GeneralMatrixMaximumAbsoluteValue(GeneralMatrix* matrix)
+    {
+        double result = 0.0;
+        double* store = (double*)*(int*)((nint)matrix + 20);
+        for (int i = *(int*)((nint)matrix + 16) - 1; i >= 0; i--)
+            result = Math.Max(result, Math.Abs(store[i]));
+        return result;
+    }
+
+    internal unsafe static int HeapCopy(int address, int count, int size)
+    {
+        if (count <= 0)
+            return 0;
+        void* result = @new((uint)(count * size));
+        Buffer.MemoryCopy((void*)address, result, count * size, count * size);
+        return (int)result;
+    }
+
+    /// <summary>
+    /// Fields 8 to size come from A, with a copy of A's elements; vtable and tag stay.
+    /// </summary>
+    internal unsafe static void GeneralMatrixCopy(GeneralMatrix* matrix, GeneralMatrix* A, int size)
+    {
+        delete((void*)*(int*)((nint)matrix + 20));
+        Buffer.MemoryCopy((void*)((nint)A + 8), (void*)((nint)matrix + 8), size - 8, size - 8);
+        *(int*)((nint)matrix + 20) = HeapCopy(*(int*)((nint)A + 20), *(int*)((nint)A + 16), 8);
+    }
+
+    internal unsafe static void GeneralMatrixRelease(GeneralMatrix* matrix, int size)
+    {
+        delete((void*)*(int*)((nint)matrix + 20));
+        for (int offset = 8; offset < size; offset += 4)
+            *(int*)((nint)matrix + offset) = 0;
+    }
+
     /// <summary>
     /// The row pointers are dropped before the resize and rebuilt after it, so they never refer to
     /// storage that the resize has replaced. NricMatrixResetSize follows the same order.
@@ -1156,6 +1242,53 @@ internal partial class Module1
         NricMatrixDeleteRowPointer(matrix);
         MatrixResize((Matrix*)matrix, m, n);
         NricMatrixMakeRowPointer(matrix);
+    }
+
+    internal unsafe static void MatrixResize(Matrix* matrix, int nr, int nc)
+    {
+        delete((void*)*(int*)((nint)matrix + 20));
+        *(int*)((nint)matrix + 8) = nr;
+        *(int*)((nint)matrix + 12) = nc;
+        *(int*)((nint)matrix + 16) = nr * nc;
+        *(int*)((nint)matrix + 20) = nr * nc > 0 ? (int)@new((uint)(nr * nc * 8)) : 0;
+    }
+
+    /// <summary>
+    /// The top-left overlap of the old and new sizes keeps its elements.
+    /// </summary>
+    internal unsafe static void MatrixResizeKeep(Matrix* matrix, int nr, int nc)
+    {
+        int rows = *(int*)((nint)matrix + 8), columns = *(int*)((nint)matrix + 12);
+        double* old = (double*)*(int*)((nint)matrix + 20);
+        *(int*)((nint)matrix + 20) = 0;
+        MatrixResize(matrix, nr, nc);
+        double* store = (double*)*(int*)((nint)matrix + 20);
+        for (int i = 0; i < Math.Min(rows, nr); i++)
+        {
+            for (int j = 0; j < Math.Min(columns, nc); j++)
+                store[i * nc + j] = old[i * columns + j];
+        }
+        delete(old);
+    }
+
+    /// <summary>
+    /// 1-based row pointers: entry i (1..rows) holds the address one element before row i, and
+    /// the field at offset 24 holds the address one entry before the array; 0 when there are no rows.
+    /// </summary>
+    internal unsafe static void NricMatrixMakeRowPointer(nricMatrix* matrix)
+    {
+        int rows = *(int*)((nint)matrix + 8);
+        int* rowPointer = rows > 0 ? (int*)@new((uint)(rows * 4)) : null;
+        for (int i = 0; i < rows; i++)
+            rowPointer[i] = *(int*)((nint)matrix + 20) + (i * *(int*)((nint)matrix + 12) - 1) * 8;
+        *(int*)((nint)matrix + 24) = rows > 0 ? (int)rowPointer - 4 : 0;
+    }
+
+    internal unsafe static void NricMatrixDeleteRowPointer(nricMatrix* matrix)
+    {
+        if (*(int*)((nint)matrix + 24) != 0)
+            delete((void*)(*(int*)((nint)matrix + 24) + 4));
+        *(int*)((nint)matrix + 24) = 0;
     }
 
     internal unsafe static void SymmetricMatrixRestoreCol(SymmetricMatrix* matrix, MatrixRowCol* a)
@@ -1207,6 +1340,16 @@ internal partial class Module1
         *(int*)((nint)vector + 4) = -1;
     }
 
+    internal unsafe static void bku(RowVector* target, RowVector* source)
+    {
+        GeneralMatrixCopy((GeneralMatrix*)target, (GeneralMatrix*)source, 24);
+    }
+
+    internal unsafe static void bkt(RowVector* target)
+    {
+        GeneralMatrixRelease((GeneralMatrix*)target, 24);
+    }
+
     /// <summary>
     /// Each band reduction clears the corners before it calls the general reduction on the same
     /// storage. Calling the general reduction directly skips that step.
@@ -1237,6 +1380,29 @@ internal partial class Module1
         BandMatrixCornerClear(matrix);
         double result = GeneralMatrixMaximumAbsoluteValue((GeneralMatrix*)matrix);
         return result;
+    }
+
+    /// <summary>
+    /// Row i holds columns i - lower to i + upper; the places outside the matrix are set to 0.
+    /// </summary>
+    internal unsafe static void BandMatrixCornerClear(BandMatrix* matrix)
+    {
+        int n = *(int*)((nint)matrix + 12), lower = *(int*)((nint)matrix + 24);
+        int width = lower + 1 + *(int*)((nint)matrix + 28);
+        double* store = (double*)*(int*)((nint)matrix + 20);
+        for (int i = 0; i < *(int*)((nint)matrix + 8); i++)
+        {
+            for (int j = 0; j < width; j++)
+            {
+                if (i - lower + j < 0 || i - lower + j >= n)
+                    store[i * width + j] = 0.0;
+            }
+        }
+    }
+
+    internal unsafe static void BandMatrixAssign(BandMatrix* matrix, GeneralMatrix* A)
+    {
+        GeneralMatrixCopy((GeneralMatrix*)matrix, A, 32);
     }
 
     internal unsafe static GeneralMatrix* UpperBandMatrixImage(UpperBandMatrix* matrix)
@@ -1279,6 +1445,20 @@ internal partial class Module1
         return result;
     }
 
+    /// <summary>
+    /// Row i holds columns i - lower to i; the places left of column 0 are set to 0.
+    /// </summary>
+    internal unsafe static void SymmetricBandMatrixCornerClear(SymmetricBandMatrix* matrix)
+    {
+        int lower = *(int*)((nint)matrix + 24);
+        double* store = (double*)*(int*)((nint)matrix + 20);
+        for (int i = 0; i < Math.Min(lower, *(int*)((nint)matrix + 8)); i++)
+        {
+            for (int j = 0; j < lower - i; j++)
+                store[i * (lower + 1) + j] = 0.0;
+        }
+    }
+
     internal unsafe static void SymmetricBandMatrixRestoreCol(SymmetricBandMatrix* matrix, MatrixRowCol* c)
     {
     }
@@ -1299,5 +1479,109 @@ internal partial class Module1
     internal unsafe static void EigenValues(SymmetricMatrix* A, DiagonalMatrix* D, Matrix* V)
     {
         eigenvalues(A, D, V);
+    }
+
+    /// <summary>
+    /// Cyclic Jacobi rotations on a full copy of A (A stays as it was). D gets the eigenvalues in
+    /// ascending order, V (n x n) the matching unit eigenvectors as its columns.
+    /// </summary>
+    internal unsafe static void eigenvalues(SymmetricMatrix* A, DiagonalMatrix* D, Matrix* V)
+    {
+        int n = *(int*)((nint)A + 8);
+        double* s = (double*)*(int*)((nint)A + 20);
+        double[,] a = new double[n, n];
+        for (int i = 0, k = 0; i < n; i++)
+        {
+            for (int j = 0; j <= i; j++, k++)
+                a[i, j] = a[j, i] = s[k];
+        }
+        MatrixResize(V, n, n);
+        double* v = (double*)*(int*)((nint)V + 20);
+        for (int i = 0; i < n; i++)
+            v[i * n + i] = 1.0;
+        for (int sweep = 0, rotations = 1; sweep < 50 && rotations > 0; sweep++)
+        {
+            rotations = 0;
+            for (int p = 0; p < n; p++)
+            {
+                for (int q = p + 1; q < n; q++)
+                {
+                    if (a[p, q] == 0.0)
+                        continue;
+                    rotations++;
+                    double theta = (a[q, q] - a[p, p]) / (2.0 * a[p, q]);
+                    double t = (theta >= 0.0 ? 1.0 : -1.0) / (Math.Abs(theta) + Math.Sqrt(theta * theta + 1.0));
+                    double c = 1.0 / Math.Sqrt(t * t + 1.0), sn = t * c;
+                    for (int k = 0; k < n; k++)
+                    {
+                        double kp = a[k, p], kq = a[k, q];
+                        a[k, p] = c * kp - sn * kq;
+                        a[k, q] = sn * kp + c * kq;
+                    }
+                    for (int k = 0; k < n; k++)
+                    {
+                        double pk = a[p, k], qk = a[q, k];
+                        a[p, k] = c * pk - sn * qk;
+                        a[q, k] = sn * pk + c * qk;
+                        pk = v[k * n + p];
+                        qk = v[k * n + q];
+                        v[k * n + p] = c * pk - sn * qk;
+                        v[k * n + q] = sn * pk + c * qk;
+                    }
+                    a[p, q] = a[q, p] = 0.0;
+                }
+            }
+        }
+        MatrixResize((Matrix*)D, n, 1);
+        *(int*)((nint)D + 12) = n;
+        double* d = (double*)*(int*)((nint)D + 20);
+        for (int i = 0; i < n; i++)
+            d[i] = a[i, i];
+        for (int i = 0; i < n; i++)
+        {
+            for (int j = i + 1; j < n; j++)
+            {
+                if (d[j] >= d[i])
+                    continue;
+                double x = d[i];
+                d[i] = d[j];
+                d[j] = x;
+                for (int k = 0; k < n; k++)
+                {
+                    x = v[k * n + i];
+                    v[k * n + i] = v[k * n + j];
+                    v[k * n + j] = x;
+                }
+            }
+        }
+    }
+
+    internal unsafe static void caa(CroutMatrix* target, CroutMatrix* source)
+    {
+        delete((void*)*(int*)((nint)target + 24));
+        GeneralMatrixCopy((GeneralMatrix*)target, (GeneralMatrix*)source, 32);
+        *(int*)((nint)target + 24) = HeapCopy(*(int*)((nint)source + 24), *(int*)((nint)source + 8), 4);
+    }
+
+    internal unsafe static void cac(CroutMatrix* target)
+    {
+        delete((void*)*(int*)((nint)target + 24));
+        GeneralMatrixRelease((GeneralMatrix*)target, 32);
+    }
+
+    internal unsafe static void brv(BandLUMatrix* target, BandLUMatrix* source)
+    {
+        delete((void*)*(int*)((nint)target + 24));
+        delete((void*)*(int*)((nint)target + 32));
+        GeneralMatrixCopy((GeneralMatrix*)target, (GeneralMatrix*)source, 48);
+        *(int*)((nint)target + 24) = HeapCopy(*(int*)((nint)source + 24), *(int*)((nint)source + 8), 4);
+        *(int*)((nint)target + 32) = HeapCopy(*(int*)((nint)source + 32), *(int*)((nint)source + 36), 8);
+    }
+
+    internal unsafe static void brz(BandLUMatrix* target)
+    {
+        delete((void*)*(int*)((nint)target + 24));
+        delete((void*)*(int*)((nint)target + 32));
+        GeneralMatrixRelease((GeneralMatrix*)target, 48);
     }
 }

@@ -60,8 +60,22 @@ namespace msclr
         public MarshalHelper()
         {
         }
+
+        // The native copy of _from_object goes on the list, which frees it when the context is
+        // disposed.
+        public static unsafe char* marshal_as(string _from_object, LinkedList<object> _clean_up_list)
+        {
+          char* result;
+          _clean_up_list.AddLast(new NativeUnicodeString(&result, _from_object));
+          return result;
+        }
       }
     }  // end of marshal_context class
+
+    // Base of the objects that a marshal_context cleans up.
+    internal class context_node_base
+    {
+    }
 
     internal class NativeBuffer : context_node_base, IDisposable
     {
