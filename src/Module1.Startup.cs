@@ -21,11 +21,11 @@ internal partial class Module1
     internal static CrtImplementationDetails.Progress.State initializedPerAppDomain;
     internal unsafe static void* lockHandle;
     internal static int lockReferenceCount;
-    internal unsafe static delegate*<void>* onExitBegin;
-    internal unsafe static delegate*<void>* onExitEnd;
+    internal unsafe static void** onExitBegin;
+    internal unsafe static void** onExitEnd;
     internal static uint exitListSize;
-    internal unsafe static delegate*<void>* __onexitbegin_app_domain;
-    internal unsafe static delegate*<void>* __onexitend_app_domain;
+    internal unsafe static void** __onexitbegin_app_domain;
+    internal unsafe static void** __onexitend_app_domain;
     internal static uint __exit_list_size_app_domain;
 
     unsafe static Module1()
@@ -118,7 +118,7 @@ internal partial class Module1
     {
         if (__onexitbegin_app_domain != null)
         {
-            RunExitList((delegate*<void>*)_decode_pointer(__onexitbegin_app_domain), (delegate*<void>*)_decode_pointer(__onexitend_app_domain));
+            RunExitList((void**)_decode_pointer(__onexitbegin_app_domain), (void**)_decode_pointer(__onexitend_app_domain));
             Marshal.FreeHGlobal((IntPtr)_decode_pointer(__onexitbegin_app_domain));
             __onexitbegin_app_domain = null;
             __onexitend_app_domain = null;
@@ -131,7 +131,7 @@ internal partial class Module1
     {
         if (onExitBegin != null)
         {
-            RunExitList((delegate*<void>*)_decode_pointer(onExitBegin), (delegate*<void>*)_decode_pointer(onExitEnd));
+            RunExitList((void**)_decode_pointer(onExitBegin), (void**)_decode_pointer(onExitEnd));
             Marshal.FreeHGlobal((IntPtr)_decode_pointer(onExitBegin));
             onExitBegin = null;
             onExitEnd = null;
@@ -140,7 +140,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void RunExitList(delegate*<void>* begin, delegate*<void>* end)
+    internal unsafe static void RunExitList(void** begin, void** end)
     {
         while (--end >= begin)
         {

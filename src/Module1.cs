@@ -359,7 +359,7 @@ internal partial class Module1
         if (AllocateGlobalLock() == flag)
         {
             IntPtr memory = Marshal.AllocHGlobal(128);
-            onExitBegin = (delegate*<void>*)_encode_pointer(memory.ToPointer());
+            onExitBegin = (void**)_encode_pointer(memory.ToPointer());
             onExitEnd = onExitBegin;
             exitListSize = 32u;
             result = 1;
@@ -373,7 +373,7 @@ internal partial class Module1
         if (AllocateGlobalLock() == true)
         {
             IntPtr memory = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(memory.ToPointer());
+            __onexitbegin_app_domain = (void**)_encode_pointer(memory.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }

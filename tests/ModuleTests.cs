@@ -63,13 +63,13 @@ public unsafe class ModuleTests
 
             // A teardown that fails too is nested with the load error.
             Module1._initatexit_app_domain();
-            delegate*<void>* end = (delegate*<void>*)Module1._decode_pointer(Module1.__onexitend_app_domain);
-            *end = (delegate*<void>)Module1._encode_pointer((delegate*<void>)&Throw);
-            Module1.__onexitend_app_domain = (delegate*<void>*)Module1._encode_pointer(end + 1);
+            void** end = (void**)Module1._decode_pointer(Module1.__onexitend_app_domain);
+            *end = Module1._encode_pointer((delegate*<void>)&Throw);
+            Module1.__onexitend_app_domain = (void**)Module1._encode_pointer(end + 1);
             error = Assert.Throws<ModuleLoadException>(() => Initialize());
             Assert.IsType<NullReferenceException>(error.InnerException);
             Assert.Equal("exit", error.NestedException.Message);
-            Module1.__onexitend_app_domain = (delegate*<void>*)Module1._encode_pointer(end);
+            Module1.__onexitend_app_domain = (void**)Module1._encode_pointer(end);
             Module1._app_exit_callback();
         }
         finally
