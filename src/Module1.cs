@@ -219,44 +219,36 @@ internal partial class Module1
         ResetInitializedPerAppDomain();
     }
 
-    /// <summary>
-    /// Runs the app-domain exit list from its end, frees it and releases its global lock reference.
-    /// </summary>
     internal unsafe static void _app_exit_callback()
     {
-        if (__onexitbegin_app_domain != null)
-        {
-            RunExitList((void**)_decode_pointer(__onexitbegin_app_domain), (void**)_decode_pointer(__onexitend_app_domain));
-            Marshal.FreeHGlobal((IntPtr)_decode_pointer(__onexitbegin_app_domain));
-            __onexitbegin_app_domain = null;
-            __onexitend_app_domain = null;
-            __exit_list_size_app_domain = 0u;
-            DeallocateGlobalLock();
-        }
+        RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
     }
 
     internal unsafe static void _exit_callback()
     {
-        if (onExitBegin != null)
-        {
-            RunExitList((void**)_decode_pointer(onExitBegin), (void**)_decode_pointer(onExitEnd));
-            Marshal.FreeHGlobal((IntPtr)_decode_pointer(onExitBegin));
-            onExitBegin = null;
-            onExitEnd = null;
-            exitListSize = 0u;
-            DeallocateGlobalLock();
-        }
+        RunExitList(ref onExitBegin, ref onExitEnd, ref exitListSize);
     }
 
-    internal unsafe static void RunExitList(void** begin, void** end)
+    /// <summary>
+    /// Runs the list's functions from its end (all pointers encoded), frees the list and releases
+    /// its global lock reference.
+    /// </summary>
+    internal unsafe static void RunExitList(ref void** begin, ref void** end, ref uint size)
     {
-        while (--end >= begin)
+        if (begin != null)
         {
-            delegate*<void> function = (delegate*<void>)_decode_pointer(*end);
-            if (function != null)
+            void** first = (void**)_decode_pointer(begin);
+            for (void** entry = (void**)_decode_pointer(end); --entry >= first;)
             {
-                function();
+                if (_decode_pointer(*entry) != null)
+                {
+                    ((delegate*<void>)_decode_pointer(*entry))();
+                }
             }
+            Marshal.FreeHGlobal((IntPtr)first);
+            begin = end = null;
+            size = 0u;
+            DeallocateGlobalLock();
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using CrtImplementationDetails;
 using Xunit;
 
@@ -98,6 +99,15 @@ public unsafe class ModuleTests
         Assert.Equal("colour", new string((char*)*(int*)&wide));
         using (var context = new msclr.interop.marshal_context())
             Assert.Equal("level", new string(context.MarshalString("level")));
+    }
+
+    [Fact]
+    public void LogWriteInFileModeAppendsToProgramLog()
+    {
+        std.WideString line = default;
+        Module1.MarshalString("logged", &line);
+        Module1.LogWrite(&line);
+        Assert.EndsWith("logged" + Environment.NewLine, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program.log")));
     }
 
     private static Win.ControllerGL* GLController(out ModelGL* model)
