@@ -165,7 +165,6 @@ internal partial class Module1
             defaultDomainInitializedPerProcess = true;
             initializedPerProcess = CrtImplementationDetails.Progress.State.Initialized;
             initializedNative = CrtImplementationDetails.Progress.State.Started;
-            __native_startup_state = __enative_startup_state.__initializing;
             __native_startup_state = __enative_startup_state.__initialized;
             initializedNativeFromStaticConstructor = true;
             defaultDomainInitializedNative = true;
@@ -652,7 +651,7 @@ internal partial class Module1
             case 275u: *result = ((delegate*<Win.Controller*, uint, int, int>)vtable[20])(controller, wParam, lParam); break;
             case 276u: *result = ((delegate*<Win.Controller*, uint, int, int>)vtable[7])(controller, wParam, lParam); break;
             case 277u: *result = ((delegate*<Win.Controller*, uint, int, int>)vtable[21])(controller, wParam, lParam); break;
-case 512u: case 513u: case 514u: case 516u: case 517u: case 519u: case 520u:
+            case 512u: case 513u: case 514u: case 516u: case 517u: case 519u: case 520u:
                 *result = ((delegate*<Win.Controller*, uint, int, int, int>)vtable[mouseSlots[msg - 512u]])(controller, wParam, x, y);
                 break;
             case 675u: *result = ((delegate*<Win.Controller*, int>)vtable[23])(controller); break;
