@@ -263,9 +263,9 @@ internal partial class Module1
         {
             // The count is decremented before the app-domain exit callbacks run. Only the domain
             // that takes it to zero also tears down the default domain.
-            bool flag = Interlocked.Decrement(ref domainCount) == 0;
+            bool isLastDomain = Interlocked.Decrement(ref domainCount) == 0;
             _app_exit_callback();
-            if (flag)
+            if (isLastDomain)
             {
                 UninitializeDefaultDomain();
             }
@@ -394,11 +394,11 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal unsafe static NativeSlot* SetSlotText(NativeSlot* slot, string t)
+    internal unsafe static NativeSlot* SetSlotText(NativeSlot* slot, string text)
     {
         IntPtr handlePointer = new IntPtr(*(int*)slot);
         GCHandle handle = (GCHandle)(nint)handlePointer;
-        handle.Target = t;
+        handle.Target = text;
         return slot;
     }
 
@@ -1503,9 +1503,10 @@ internal partial class Module1
     /// </summary>
     internal unsafe static int MainControllerSize(Win.ControllerMain* controller, int w, int h, uint wParam)
     {
-        HWND__* dlgItem = GetDlgItem((HWND__*)*(int*)((nint)controller + 4), 1010);
-        SendMessage(dlgItem, 5u, 0u, 0);
-        InvalidateRect(dlgItem, null, 0);
+        HWND__* statusBar = GetDlgItem((HWND__*)*(int*)((nint)controller + 4), 1010);
+        SendMessage(statusBar, 5u, 0u, 0);
+        InvalidateRect(statusBar, null, 0);
+
         int result = 0;
         return result;
     }
