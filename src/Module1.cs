@@ -62,7 +62,7 @@ internal partial class Module1
 
     internal unsafe static int DoNothing(void* cookie)
     {
-        GC.KeepAlive(2147483647);
+        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -343,7 +343,7 @@ internal partial class Module1
             {
                 Cleanup(support, null);
             }
-            ThrowModuleLoadException(GetSlotText((NativeSlot*)support), (Exception)null);
+            ThrowModuleLoadException(GetSlotText((NativeSlot*)support), null);
         }
     }
 
@@ -537,7 +537,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_app_domain()
     {
-        if (AllocateGlobalLock() == true)
+        if (AllocateGlobalLock())
         {
             IntPtr memory = Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (void**)_encode_pointer(memory.ToPointer());
@@ -668,7 +668,7 @@ internal partial class Module1
     {
         if (msg == 129u)
         {
-            Win.Controller* created = (Win.Controller*)((CREATESTRUCTW*)(nint)lParam)->lpCreateParams;
+            Win.Controller* created = (Win.Controller*)((CREATESTRUCTW*)lParam)->lpCreateParams;
             *(int*)((nint)created + 4) = (int)hwnd;
             SetWindowLongPtrW(hwnd, -21, (nint)created);
         }
@@ -917,12 +917,12 @@ internal partial class Module1
     /// </summary>
     internal unsafe static int FormControllerHorizontalScroll(Win.ControllerFormGL* controller, uint wParam, int lParam)
     {
-        HWND__* trackbar = (HWND__*)(nint)lParam;
-        int position = (ushort)((wParam >> 16) & 65535u);
+        HWND__* trackbar = (HWND__*)lParam;
+        int position = (ushort)(wParam >> 16);
         if (trackbar != null)
         {
             int dlgCtrlID = GetDlgCtrlID(trackbar);
-            int request = (ushort)(wParam & 65535u);
+            int request = (ushort)wParam;
             // Only requests 5 and 8 update the model, so the colour changes while dragging and
             // when the drag ends. The other scroll requests are ignored.
             if (request == 5 || request == 8)
@@ -938,13 +938,13 @@ internal partial class Module1
                 // about 0.502. Transparency is inverted: 1 minus position/100, so 25 gives 0.75.
                 // The level slider passes the raw position through.
                 if (dlgCtrlID == 1007)
-                    ModelSetRed((ModelGL*)*(int*)((nint)controller + 8), (float)((float)position / 255.0));
+                    ModelSetRed((ModelGL*)*(int*)((nint)controller + 8), position / 255f);
                 else if (dlgCtrlID == 1008)
-                    ModelSetGreen((ModelGL*)*(int*)((nint)controller + 8), (float)((float)position / 255.0));
+                    ModelSetGreen((ModelGL*)*(int*)((nint)controller + 8), position / 255f);
                 else if (dlgCtrlID == 1009)
-                    ModelSetBlue((ModelGL*)*(int*)((nint)controller + 8), (float)((float)position / 255.0));
+                    ModelSetBlue((ModelGL*)*(int*)((nint)controller + 8), position / 255f);
                 else if (dlgCtrlID == 1012)
-                    ModelSetTransparency((ModelGL*)*(int*)((nint)controller + 8), (float)(1.0 - (float)position / 100.0));
+                    ModelSetTransparency((ModelGL*)*(int*)((nint)controller + 8), (float)(1.0 - position / 100.0));
                 else if (dlgCtrlID == 1026)
                     ModelSetLevel((ModelGL*)*(int*)((nint)controller + 8), position);
             }
@@ -1346,7 +1346,7 @@ internal partial class Module1
     /// </summary>
     internal unsafe static void GLControllerThreadFunction(void* arg)
     {
-        GLControllerRunThread((Win.ControllerGL*)(void*)arg);
+        GLControllerRunThread((Win.ControllerGL*)arg);
     }
 
     /// <summary>
@@ -1694,16 +1694,16 @@ internal partial class Module1
             case 273u:
                 // Control 2002 sends message 388 to control 2001 and control 2003 shows the dialog
                 // with command 6. Both act only on notification code 0.
-                switch ((ushort)(wParam & 65535u))
+                switch ((ushort)wParam)
                 {
                     case 2002:
-                        if ((ushort)((wParam >> 16) & 65535u) == 0)
+                        if ((ushort)(wParam >> 16) == 0)
                         {
                             SendMessage(GetDlgItem(hwnd, 2001), 388u, 0u, 0);
                         }
                         break;
                     case 2003:
-                        if ((ushort)((wParam >> 16) & 65535u) == 0)
+                        if ((ushort)(wParam >> 16) == 0)
                         {
                             ShowWindow(hwnd, 6);
                         }
@@ -1911,7 +1911,7 @@ internal partial class Module1
     [SpecialName]
     internal unsafe static MatrixType* MatrixTypeAssign(MatrixType* matrixType, MatrixType* mt)
     {
-        *(int*)matrixType = (int)(*(int*)mt);
+        *(int*)matrixType = *(int*)mt;
         *(byte*)((nint)matrixType + 4) = *(byte*)((nint)mt + 4);
         return matrixType;
     }
