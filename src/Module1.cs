@@ -375,8 +375,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static NativeSlot* ConstructSlot(NativeSlot* slot)
     {
-        IntPtr value = (IntPtr)GCHandle.Alloc(null);
-        *(int*)slot = (int)value.ToPointer();
+        *(int*)slot = (int)(IntPtr)GCHandle.Alloc(null);
         return slot;
     }
 
@@ -387,8 +386,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static void DestroySlot(NativeSlot* slot)
     {
-        IntPtr handlePointer = new IntPtr(*(int*)slot);
-        GCHandle handle = (GCHandle)(nint)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)slot);
         handle.Free();
         *(int*)slot = 0;
     }
@@ -396,16 +394,14 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static NativeSlot* SetSlotText(NativeSlot* slot, string text)
     {
-        IntPtr handlePointer = new IntPtr(*(int*)slot);
-        GCHandle handle = (GCHandle)(nint)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)slot);
         handle.Target = text;
         return slot;
     }
 
     internal unsafe static string GetSlotText(NativeSlot* slot)
     {
-        IntPtr handlePointer = new IntPtr(*(int*)slot);
-        GCHandle handle = (GCHandle)(nint)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)slot);
         return (string)handle.Target;
     }
 
@@ -414,8 +410,7 @@ internal partial class Module1
     {
         if (lockHandle != null)
         {
-            IntPtr a = new IntPtr(lockHandle);
-            return (ValueType)(GCHandle)(nint)a;
+            return (GCHandle)new IntPtr(lockHandle);
         }
         return null;
     }
@@ -521,9 +516,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (AllocateGlobalLock() == flag)
+        if (AllocateGlobalLock())
         {
             IntPtr memory = Marshal.AllocHGlobal(128);
             onExitBegin = (void**)_encode_pointer(memory.ToPointer());
@@ -1279,19 +1273,17 @@ internal partial class Module1
     internal unsafe static void MarshalString(string s, std.AnsiString* os)
     {
         IntPtr native = Marshal.StringToHGlobalAnsi(s);
-        sbyte* arg = (sbyte*)(void*)native;
+        sbyte* arg = (sbyte*)native;
         AnsiStringAssign(os, arg);
-        IntPtr memory = new IntPtr((void*)arg);
-        Marshal.FreeHGlobal(memory);
+        Marshal.FreeHGlobal(native);
     }
 
     internal unsafe static void MarshalString(string s, std.WideString* os)
     {
         IntPtr native = Marshal.StringToHGlobalUni(s);
-        char* arg = (char*)(void*)native;
+        char* arg = (char*)native;
         WideStringAssign(os, arg);
-        IntPtr memory = new IntPtr((void*)arg);
-        Marshal.FreeHGlobal(memory);
+        Marshal.FreeHGlobal(native);
     }
 
     internal unsafe static std.AnsiString* AnsiStringAssign(std.AnsiString* str, sbyte* text)
