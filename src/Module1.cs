@@ -849,14 +849,12 @@ internal partial class Module1
 
     internal unsafe static int SendMessage(HWND__* hWnd, uint Msg, uint wParam, int lParam)
     {
-        int num = SendMessageW(hWnd, Msg, wParam, lParam);
-        return num;
+        return SendMessageW(hWnd, Msg, wParam, lParam);
     }
 
     internal unsafe static HWND__* ControllerGetHandle(Win.Controller* controller)
     {
-        HWND__* result = (HWND__*)*(int*)((nint)controller + 4);
-        return result;
+        return (HWND__*)*(int*)((nint)controller + 4);
     }
 
     internal unsafe static int FormControllerClose(Win.ControllerFormGL* controller)
@@ -1514,8 +1512,7 @@ internal partial class Module1
         {
             SendMessage(handle, 16u, 0u, 0);
         }
-        bool result = true;
-        return result;
+        return true;
     }
 
     /// <summary>
@@ -1713,15 +1710,13 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool WideSentryIsGood(std.WideOutputStream.sentry* sentry)
     {
-        bool result = *(bool*)((nint)sentry + 4) != false;
-        return result;
+        return *(bool*)((nint)sentry + 4);
     }
 
     internal unsafe static std.WideFill* ConstructWideFill(std.WideFill* fill, [MarshalAs(UnmanagedType.U2)]char _Ch)
     {
         WideFillAssign(fill, _Ch);
-        std.WideFill* result = fill;
-        return result;
+        return fill;
     }
 
     internal unsafe static std.WideFill* WideFillAssign(std.WideFill* fill, [MarshalAs(UnmanagedType.U2)]char _Ch)
@@ -1732,14 +1727,12 @@ internal partial class Module1
 
     internal unsafe static int GetMessage(tagMSG* lpMsg, HWND__* hWnd, uint wMsgFilterMin, uint wMsgFilterMax)
     {
-        int num = GetMessageW(lpMsg, hWnd, wMsgFilterMin, wMsgFilterMax);
-        return num;
+        return GetMessageW(lpMsg, hWnd, wMsgFilterMin, wMsgFilterMax);
     }
 
     internal unsafe static int DispatchMessage(tagMSG* lpMsg)
     {
-        int num = DispatchMessageW(lpMsg);
-        return num;
+        return DispatchMessageW(lpMsg);
     }
 
     internal unsafe static Win.Window* ConstructWindow(Win.Window* window, HINSTANCE__* instance, string name, HWND__* parent, Win.Controller* controller)
@@ -1792,8 +1785,7 @@ internal partial class Module1
 
     internal unsafe static HWND__* WindowGetHandle(Win.Window* window)
     {
-        HWND__* result = (HWND__*)*(int*)window;
-        return result;
+        return (HWND__*)*(int*)window;
     }
 
     internal unsafe static void WindowSetClassStyle(Win.Window* window, uint style)
@@ -1828,14 +1820,12 @@ internal partial class Module1
 
     internal unsafe static int WindowGetWidth(Win.Window* window)
     {
-        int result = *(int*)((nint)window + 1092);
-        return result;
+        return *(int*)((nint)window + 1092);
     }
 
     internal unsafe static HWND__* DialogWindowGetHandle(Win.DialogWindow* window)
     {
-        HWND__* result = (HWND__*)*(int*)window;
-        return result;
+        return (HWND__*)*(int*)window;
     }
 
     internal unsafe static void DialogWindowSetWidth(Win.DialogWindow* window, int w)
@@ -1850,26 +1840,22 @@ internal partial class Module1
 
     internal unsafe static int DialogWindowGetWidth(Win.DialogWindow* window)
     {
-        int result = *(int*)((nint)window + 20);
-        return result;
+        return *(int*)((nint)window + 20);
     }
 
     internal static float fabsf(float _X)
     {
-        float num = (float)fabs(_X);
-        return num;
+        return (float)fabs(_X);
     }
 
     internal static double pow(double _X, int _Y)
     {
-        double num = IntegerPower(_X, _Y);
-        return num;
+        return IntegerPower(_X, _Y);
     }
 
     internal static float abs(float _X)
     {
-        float num = fabsf(_X);
-        return num;
+        return fabsf(_X);
     }
 
     /// <summary>
@@ -1888,8 +1874,7 @@ internal partial class Module1
 
     internal static double fabs(double _X)
     {
-        double result = Math.Abs(_X);
-        return result;
+        return Math.Abs(_X);
     }
 
     internal unsafe static void DestroyJanitor(Janitor* janitor)
@@ -1920,8 +1905,7 @@ internal partial class Module1
 
     internal unsafe static short GeneralMatrixSimpleAddOK(GeneralMatrix* matrix, GeneralMatrix* b)
     {
-        short result = 0;
-        return result;
+        return 0;
     }
 
     /// <summary>
@@ -1939,8 +1923,7 @@ internal partial class Module1
 
     internal unsafe static int GeneralMatrixRowCount(GeneralMatrix* matrix)
     {
-        int result = *(int*)((nint)matrix + 8);
-        return result;
+        return *(int*)((nint)matrix + 8);
     }
 
     internal unsafe static void GeneralMatrixSolve(GeneralMatrix* matrix, MatrixColX* colX, MatrixColX* colXy)
@@ -2166,29 +2149,25 @@ internal partial class Module1
     internal unsafe static double BandMatrixSumSquare(BandMatrix* matrix)
     {
         BandMatrixCornerClear(matrix);
-        double result = GeneralMatrixSumSquare((GeneralMatrix*)matrix);
-        return result;
+        return GeneralMatrixSumSquare((GeneralMatrix*)matrix);
     }
 
     internal unsafe static double BandMatrixSumAbsoluteValue(BandMatrix* matrix)
     {
         BandMatrixCornerClear(matrix);
-        double result = GeneralMatrixSumAbsoluteValue((GeneralMatrix*)matrix);
-        return result;
+        return GeneralMatrixSumAbsoluteValue((GeneralMatrix*)matrix);
     }
 
     internal unsafe static double BandMatrixSum(BandMatrix* matrix)
     {
         BandMatrixCornerClear(matrix);
-        double result = GeneralMatrixSum((GeneralMatrix*)matrix);
-        return result;
+        return GeneralMatrixSum((GeneralMatrix*)matrix);
     }
 
     internal unsafe static double BandMatrixMaximumAbsoluteValue(BandMatrix* matrix)
     {
         BandMatrixCornerClear(matrix);
-        double result = GeneralMatrixMaximumAbsoluteValue((GeneralMatrix*)matrix);
-        return result;
+        return GeneralMatrixMaximumAbsoluteValue((GeneralMatrix*)matrix);
     }
 
     /// <summary>
@@ -2250,8 +2229,7 @@ internal partial class Module1
     internal unsafe static double SymmetricBandMatrixMaximumAbsoluteValue(SymmetricBandMatrix* matrix)
     {
         SymmetricBandMatrixCornerClear(matrix);
-        double result = GeneralMatrixMaximumAbsoluteValue((GeneralMatrix*)matrix);
-        return result;
+        return GeneralMatrixMaximumAbsoluteValue((GeneralMatrix*)matrix);
     }
 
     /// <summary>
