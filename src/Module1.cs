@@ -860,15 +860,13 @@ internal partial class Module1
     internal unsafe static int FormControllerClose(Win.ControllerFormGL* controller)
     {
         DestroyWindow((HWND__*)*(int*)((nint)controller + 4));
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static int FormControllerCreate(Win.ControllerFormGL* controller)
     {
         ViewFormInitialize((Win.ViewFormGL*)*(int*)((nint)controller + 12), (HWND__*)*(int*)((nint)controller + 4));
-        int result = 0;
-        return result;
+        return 0;
     }
 
     /// <summary>
@@ -898,8 +896,7 @@ internal partial class Module1
                 }
                 break;
         }
-        int result = 0;
-        return result;
+        return 0;
     }
 
     /// <summary>
@@ -941,8 +938,7 @@ internal partial class Module1
                     ModelSetLevel((ModelGL*)*(int*)((nint)controller + 8), position);
             }
         }
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static void FormControllerShowText(Win.ControllerFormGL* controller, string s)
@@ -962,8 +958,7 @@ internal partial class Module1
     internal unsafe static int FormControllerResize(Win.ControllerFormGL* controller, int x, int y)
     {
         SetWindowPos(ControllerGetHandle((Win.Controller*)controller), null, x - 15, 0, 450, y, 4u);
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static void ModelSetLeftButtonDown(ModelGL* model, [MarshalAs(UnmanagedType.U1)]bool flag)
@@ -1321,14 +1316,12 @@ internal partial class Module1
 
     internal unsafe static int GLControllerPaint(Win.ControllerGL* controller)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static int GLControllerCommand(Win.ControllerGL* controller, int id, int cmd, int msg)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     /// <summary>
@@ -1349,8 +1342,7 @@ internal partial class Module1
         *(bool*)((nint)controller + 16) = true;
         *(bool*)((nint)controller + 17) = true;
         _beginthread(&GLControllerThreadFunction, 0u, controller);
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static int GLControllerClose(Win.ControllerGL* controller)
@@ -1362,8 +1354,7 @@ internal partial class Module1
         }
         ViewCloseContext((Win.ViewGL*)*(int*)((nint)controller + 12), (HWND__*)*(int*)((nint)controller + 4));
         DestroyWindow((HWND__*)*(int*)((nint)controller + 4));
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static void GLControllerRunThread(Win.ControllerGL* controller)
@@ -1393,8 +1384,7 @@ internal partial class Module1
             ModelSetLeftButtonDown((ModelGL*)*(int*)((nint)controller + 8), true);
             ModelBeginSelection((ModelGL*)*(int*)((nint)controller + 8));
         }
-        int result = 0;
-        return result;
+        return 0;
     }
 
     /// <summary>
@@ -1406,8 +1396,7 @@ internal partial class Module1
         ModelEndSelection((ModelGL*)*(int*)((nint)controller + 8));
         ModelSetLeftButtonDown((ModelGL*)*(int*)((nint)controller + 8), false);
         ModelSetMousePosition((ModelGL*)*(int*)((nint)controller + 8), x, y);
-        int result = 0;
-        return result;
+        return 0;
     }
 
     /// <summary>
@@ -1422,16 +1411,14 @@ internal partial class Module1
             ModelSetDragStart((ModelGL*)*(int*)((nint)controller + 8), x, y);
         }
         ModelSetMousePosition((ModelGL*)*(int*)((nint)controller + 8), x, y);
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static int GLControllerRightButtonUp(Win.ControllerGL* controller, uint state, int x, int y)
     {
         ModelSetMousePosition((ModelGL*)*(int*)((nint)controller + 8), x, y);
         ModelSetRightButtonDown((ModelGL*)*(int*)((nint)controller + 8), false);
-        int result = 0;
-        return result;
+        return 0;
     }
 
     /// <summary>
@@ -1450,15 +1437,13 @@ internal partial class Module1
             ModelDrag((ModelGL*)*(int*)((nint)controller + 8));
         }
         ModelTrackMouse((ModelGL*)*(int*)((nint)controller + 8));
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static int GLControllerSize(Win.ControllerGL* controller, int w, int h, uint wParam)
     {
         ModelResizeWindow((ModelGL*)*(int*)((nint)controller + 8), w, h);
-        int result = 0;
-        return result;
+        return 0;
     }
 
     /// <summary>
@@ -1469,8 +1454,7 @@ internal partial class Module1
     {
         SetWindowPos(ControllerGetHandle((Win.Controller*)controller), null, 0, 0, x, y, 4u);
         ModelResizeWindow((ModelGL*)*(int*)((nint)controller + 8), x, y);
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal unsafe static int MainControllerCreate(Win.ControllerMain* controller)
