@@ -6,7 +6,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// The window jobs, through the program as a person runs it: a typed session on its standard
+/// The windows, through the program as a person runs it: a typed session on its standard
 /// input, and what the screen shows on its standard output.
 /// </summary>
 public class SessionTests
