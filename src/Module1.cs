@@ -1480,7 +1480,6 @@ internal partial class Module1
         HWND__* statusBar = GetDlgItem((HWND__*)*(int*)((nint)controller + 4), 1010);
         SendMessage(statusBar, 5u, 0u, 0);
         InvalidateRect(statusBar, null, 0);
-
         int result = 0;
         return result;
     }
